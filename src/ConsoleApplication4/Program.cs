@@ -73,9 +73,9 @@ namespace ConsoleApplication4
                         }
                         else
                         {
-                            // Reached with three or four arguments: nothing is sent, yet a reply
-                            // is still awaited.
-                            Console.Write("請確認參數數量");
+                            // Three, four or more than seven arguments match neither form.
+                            Console.WriteLine("請確認參數數量");
+                            return 1;
                         }
 
                         try
