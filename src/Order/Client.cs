@@ -33,6 +33,8 @@ namespace Order
             window.WindowStyle = WindowStyle.None;
             window.ResizeMode = ResizeMode.NoResize;
             window.ShowInTaskbar = false;
+            // A closed panel releases its timer and pipe.
+            window.Closed += (s, e) => stop();
             // grab this process's Id...
             int pid = Process.GetCurrentProcess().Id;
             // and create a pipeName...
@@ -54,7 +56,7 @@ namespace Order
             string serverName = ".";
             try
             {
-                this.pipeClient = new NamedPipeClientStream(serverName, pipeName, PipeDirection.InOut, PipeOptions.None);
+                this.pipeClient = new NamedPipeClientStream(serverName, pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
                 // Waits at most 5000 ms for the host's server end.
                 this.pipeClient.Connect(5000);
                 // Message mode makes each read return one whole host write, up to the buffer size.
@@ -320,8 +322,8 @@ namespace Order
                 if (Grid.GetRow(cb) != row) continue;
                 int val = (int)cb.SelectedItem;
                 val++;
-                // An increment that would reach 20 is not applied.
-                if (val < 20) cb.SelectedItem = val;
+                // An increment past the combo's highest value is not applied.
+                if (cb.Items.Contains(val)) cb.SelectedItem = val;
             }
         }
         void removeFromRow(int row)
@@ -395,7 +397,32 @@ namespace Order
         }
         void order_Click(object sender, RoutedEventArgs e)
         {
-
+            // Hands the host "Action=Order <Order><Item><Name/><Cost/><Qty/></Item>...</Order>",
+            // one Item for each data row.
+            string[] tags = { "Name", "Cost", "Qty" };
+            try
+            {
+                XmlDocument xd = new XmlDocument();
+                XmlNode order = xd.AppendChild(xd.CreateElement("Order"));
+                for (int row = 1; row < dataGrid.RowDefinitions.Count; row++)
+                {
+                    XmlNode item = order.AppendChild(xd.CreateElement("Item"));
+                    // A row's children stand in column order: name, cost, combo, remove button.
+                    foreach (UIElement ui in dataGrid.Children)
+                    {
+                        int col = Grid.GetColumn(ui);
+                        if (Grid.GetRow(ui) != row || col > 2) continue;
+                        XmlNode xn = item.AppendChild(xd.CreateElement(tags[col]));
+                        xn.InnerText = col < 2 ? ((TextBlock)ui).Text : ((ComboBox)ui).SelectedItem.ToString();
+                    }
+                }
+                byte[] data = Encoding.Unicode.GetBytes("Action=Order " + xd.OuterXml);
+                pipeClient.Write(data, 0, data.Length);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Pipe Error " + ex.Message);
+            }
         }
         void remove_Click(object sender, RoutedEventArgs e)
         {
