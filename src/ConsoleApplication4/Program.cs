@@ -53,15 +53,21 @@ namespace ConsoleApplication4
                 {
                     try
                     {
-                        // For a limit order the price is sent last; for any other type the literal
-                        // "M" replaces the price, so the price argument is ignored.
+                        // For a limit order the price is sent last; for a market order the literal
+                        // "M" replaces the price, so the price argument is ignored. Either is
+                        // taken in any case; another type is refused.
                         if (args.Length == 7)
                         {
                             String SendStr = "";
-                            if (args[4] == "LMT")
+                            if (args[4].ToUpper() == "LMT")
                                 SendStr = "Order " + args[0] + " " + args[1] + " " + args[5] + " " + args[6] + " " + args[2] + " " + args[3];
-                            else
+                            else if (args[4].ToUpper() == "MKT")
                                 SendStr = "Order " + args[0] + " " + args[1] + " " + args[5] + " " + args[6] + " M " + args[3];
+                            else
+                            {
+                                Console.WriteLine("Error,Want LMT/MKT?");
+                                return 1;
+                            }
 
                             Byte[] senddata = Encoding.UTF8.GetBytes(SendStr);
                             rc = objUDP.Send(senddata, senddata.Length, Remote);
@@ -91,9 +97,11 @@ namespace ConsoleApplication4
                                 Console.WriteLine("Timeout");
                             else
                                 Console.Write("請開啟Smart API");
+                            // No reply means no order or cancel was confirmed.
+                            return 1;
                         }
-                        // Set only after the send and receive attempt; if the send throws, the
-                        // loop repeats every 10 ms until the send succeeds.
+                        // Set only after a reply; if the send throws, the loop repeats every
+                        // 10 ms until the send succeeds.
                         SendSuccess = true;
                     }
                     catch (Exception)

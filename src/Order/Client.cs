@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -157,6 +158,8 @@ namespace Order
                 string s = Encoding.Unicode.GetString(ps.buffer);
                 message = s.TrimEnd('\0');
             }
+            // Zero bytes means the host closed its end, which also ends the read loop for good.
+            else return;
             // Holds the next read until timer_Tick has taken this message, so at most one message
             // is ever pending.
             while (message != null)
@@ -467,9 +470,10 @@ namespace Order
                         try
                         {
                             TextBlock tb = (TextBlock)ui;
-                            // Parsed with the current culture once any leading '$' is removed; on
+                            // The host writes costs with a '.' decimal point, so they are parsed
+                            // with the invariant culture once any leading '$' is removed; on
                             // failure the price counts as 0.
-                            price = double.Parse(tb.Text.TrimStart('$'));
+                            price = double.Parse(tb.Text.TrimStart('$'), CultureInfo.InvariantCulture);
                         }
                         catch (Exception ex)
                         {
