@@ -10,8 +10,6 @@ namespace ConsoleApplication4
     {
         static int Main(string[] args)
         {
-            int rc;
-
             // Five or six arguments match neither form, since an order takes exactly seven and a
             // cancel takes two.
             if ((args.Length < 7) && (args.Length > 4))
@@ -70,12 +68,12 @@ namespace ConsoleApplication4
                             }
 
                             Byte[] senddata = Encoding.UTF8.GetBytes(SendStr);
-                            rc = objUDP.Send(senddata, senddata.Length, Remote);
+                            objUDP.Send(senddata, senddata.Length, Remote);
                         }
                         else if (args.Length == 2)
                         {
                             Byte[] senddata = Encoding.UTF8.GetBytes("Delete " + args[0] + " " + args[1]);
-                            rc = objUDP.Send(senddata, senddata.Length, Remote);
+                            objUDP.Send(senddata, senddata.Length, Remote);
                         }
                         else
                         {
@@ -90,10 +88,10 @@ namespace ConsoleApplication4
                         }
                         catch (SocketException ex)
                         {
-                            // 10060 is the Winsock WSAETIMEDOUT code, raised when no reply arrives
-                            // within the 5000 ms ReceiveTimeout; any other socket error is
-                            // reported as the service not being open.
-                            if (ex.ErrorCode == 10060)
+                            // TimedOut is raised when no reply arrives within the 5000 ms
+                            // ReceiveTimeout; any other socket error is reported as the service
+                            // not being open.
+                            if (ex.SocketErrorCode == SocketError.TimedOut)
                                 Console.WriteLine("Timeout");
                             else
                                 Console.Write("請開啟Smart API");
