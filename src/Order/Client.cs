@@ -268,7 +268,7 @@ namespace Order
         {
             setTotalCost();
         }
-        void addRow(string a, string b, string c, Button but)
+        void addRow(string name, string cost, string qty, Button removeButton)
         {
             // New rows always go to the bottom; the row index equals the count before adding.
             int row = dataGrid.RowDefinitions.Count;
@@ -276,17 +276,17 @@ namespace Order
             var rd = new RowDefinition();
             rd.Height = new GridLength(25);
             dataGrid.RowDefinitions.Add(rd);
-            addToGrid(dataGrid, newTextBlock(a), 0, row);
-            addToGrid(dataGrid, newTextBlock(b), 1, row);
+            addToGrid(dataGrid, newTextBlock(name), 0, row);
+            addToGrid(dataGrid, newTextBlock(cost), 1, row);
 
-            // Data rows get a quantity combo, so c is only shown for the header.
+            // Data rows get a quantity combo, so qty is only shown for the header.
             if (row > 0)
                 addToGrid(dataGrid, getCombo(), 2, row);
             else
-                addToGrid(dataGrid, newTextBlock(c), 2, row);
+                addToGrid(dataGrid, newTextBlock(qty), 2, row);
 
-            if (but!=null)
-                addToGrid(dataGrid, but, 3, row);
+            if (removeButton!=null)
+                addToGrid(dataGrid, removeButton, 3, row);
         }
         void addNode(XmlNode node)
         {
